@@ -135,10 +135,10 @@ namespace WSUS_Cleanup_CL
                             Console.WriteLine("WSUS_Cleanup_CL.exe");
                             Console.WriteLine("             The above command will prompt you to input the server name, SSL configuration and port number WSUS is listening on.  This can be run against a local or a remote server and runs ALL cleanup options.");
                             Console.WriteLine();
-                            Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer True 8530 all");
+                            Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer t 8530 all");
                             Console.WriteLine("             The above command will connect to SomeServer on port 8530, use SSL and cleanup with all options.");
                             Console.WriteLine();
-                            Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer False 80 computers superseded");
+                            Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer f 80 computers superseded");
                             Console.WriteLine("             The above command will connect to SomeServer on port 80, it will not use SSL and cleanup will only run the computers and superseded options (no other cleanup options will run).");
                             Console.WriteLine();
                             Console.WriteLine();
@@ -249,10 +249,10 @@ namespace WSUS_Cleanup_CL
                     Console.WriteLine("WSUS_Cleanup_CL.exe");
                     Console.WriteLine("             The above command will prompt you to input the server name, SSL configuration and port number WSUS is listening on.  This can be run against a local or a remote server and runs ALL cleanup options.");
                     Console.WriteLine();
-                    Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer True 8530 all");
+                    Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer t 8530 all");
                     Console.WriteLine("             The above command will connect to SomeServer on port 8530, use SSL and cleanup with all options.");
                     Console.WriteLine();
-                    Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer False 80 computers superseded");
+                    Console.WriteLine("WSUS_Cleanup_CL.exe SomeServer f 80 computers superseded");
                     Console.WriteLine("             The above command will connect to SomeServer on port 80, it will not use SSL and cleanup will only run the computers and superseded options (no other cleanup options will run).");
                     Console.WriteLine();
                     Console.WriteLine();
@@ -346,8 +346,8 @@ namespace WSUS_Cleanup_CL
             // "1048576byte(s)", with no space or unit conversion.
             string r5 = cleanupResults.DiskSpaceFreed.ToString();
 
-            // Blocks with no timeout until the service reports Running again. This line waits, but
-            // nothing in this method starts the service.
+            // Starts the service again and blocks with no timeout until it reports Running.
+            sc.Start();
             sc.WaitForStatus(ServiceControllerStatus.Running);
             Console.WriteLine("The wsusservice is now " + sc.Status.ToString());
             Console.WriteLine();
