@@ -5,11 +5,14 @@ set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/src/WSUS_Cleanup_CL.csproj" -c Release -nologo -v q || exit 1
 exe=$root/src/bin/Release/net48/WSUS_Cleanup_CL.exe
+work=$(mktemp -d)
+. "$root/stubs/sqlhost.sh" "$work/sqlhost" || exit 1
+trap 'stop_sqlhost; rm -rf "$work"' EXIT
 failures=0
 
 # new NAME: a fresh working directory for the test NAME
 new() {
-  name=$1 dir=$(mktemp -d)
+  name=$1 dir=$(mktemp -d -p "$work")
   cp "$root"/stubs/example/* "$dir"
   echo "computer PC-NEW lastcontact=$(date +%F)" >> "$dir/localhost.wsus"
 }
@@ -18,14 +21,18 @@ run() {
   (cd "$dir" && MONO_EVENTLOG_TYPE=local:$dir/events timeout 60 mono "$exe" "$@") > "$dir/output" 2>&1
   cat "$dir"/events/Application/*.log > "$dir/events.txt" 2>/dev/null
 }
+fail() {
+  echo "FAIL $name: $*"
+  failures=$((failures + 1))
+}
 # has FILE TEXT... / lacks FILE TEXT...: every TEXT is (is not) a line, or part of one, in FILE
 has() {
   local file=$1; shift
-  for text; do grep -qF -- "$text" "$dir/$file" 2>/dev/null || { echo "FAIL $name: $file lacks '$text'"; failures=$((failures + 1)); }; done
+  for text; do grep -qF -- "$text" "$dir/$file" 2>/dev/null || fail "$file lacks '$text'"; done
 }
 lacks() {
   local file=$1; shift
-  for text; do ! grep -qF -- "$text" "$dir/$file" 2>/dev/null || { echo "FAIL $name: $file has '$text'"; failures=$((failures + 1)); }; done
+  for text; do ! grep -qF -- "$text" "$dir/$file" 2>/dev/null || fail "$file has '$text'"; done
 }
 
 new "help with too few arguments"
@@ -85,6 +92,21 @@ run localhost f 8530 all
 has cleanup_history.txt "Could not stop the wsusservice!"
 has events.txt "InstanceID: 886" "Could not stop the wsusservice!"
 lacks localhost.wsus "KB5001 superseded declined"
+
+new "DB maintenance through full SQL"
+cp "$root/src/DB_maint.sql" "$dir"
+run localhost f 8530 DB
+cmp -s "$sqlhost/batches.sql" "$root/src/DB_maint.sql" || fail "the SQL Server stand-in did not receive DB_maint.sql as it is"
+has output "SQL server name is: localhost,14330" "Using full SQL"
+has cleanup_history.txt "Running the SQL maintenance script now..." "WSUS Cleanup Finished."
+
+new "DB maintenance through the Windows Internal Database"
+cp "$root/src/DB_maint.sql" "$dir"
+sql_server_name "$(hostname)\\MICROSOFT##SSEE"
+run localhost f 8530 DB
+has output "Using the Windows Internal Database" "The name of a pipe on this platform"
+has cleanup_history.txt "Running the SQL maintenance script now..." "The name of a pipe on this platform"
+lacks cleanup_history.txt "WSUS Cleanup Finished."
 
 echo "$failures failure(s)"
 [ "$failures" -eq 0 ]
