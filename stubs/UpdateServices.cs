@@ -58,7 +58,7 @@ namespace Microsoft.UpdateServices.Administration
         public static IUpdateServer GetUpdateServer(string serverName, bool useSecureConnection, int portNumber)
         {
             UpdateServer server = new UpdateServer(serverName + ".wsus");
-            if (!File.Exists(server.StateFile) || server.Setting("port") != portNumber.ToString()
+            if (server.Setting("port") != portNumber.ToString()
                 || server.Setting("ssl") != useSecureConnection.ToString().ToLower())
                 throw new WebException("Unable to connect to the remote server " + serverName + " on port "
                     + portNumber + (useSecureConnection ? " with SSL." : " without SSL."));
@@ -68,7 +68,7 @@ namespace Microsoft.UpdateServices.Administration
 
     class UpdateServer : IUpdateServer, ICleanupManager
     {
-        internal readonly string StateFile;
+        readonly string StateFile;
 
         internal UpdateServer(string stateFile)
         {
