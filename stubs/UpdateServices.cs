@@ -85,13 +85,19 @@ namespace Microsoft.UpdateServices.Administration
         {
             if (!File.Exists(StateFile))
                 return null;
-            List<string> item = ReadItems().FirstOrDefault(words => words.Count > 1 && words[0] == name);
+            List<string> item = ReadItems().FirstOrDefault(words => Is(words, name));
             return item == null ? null : item[1];
         }
 
         public ICleanupManager GetCleanupManager()
         {
             return this;
+        }
+
+        // Whether the item is a line of the given kind with a name or value after it.
+        static bool Is(List<string> item, string kind)
+        {
+            return item.Count > 1 && item[0] == kind;
         }
 
         static string Value(List<string> item, string key)
@@ -103,7 +109,7 @@ namespace Microsoft.UpdateServices.Administration
         public CleanupResults PerformCleanup(CleanupScope scope)
         {
             List<List<string>> items = ReadItems();
-            List<List<string>> updates = items.Where(i => i.Count > 1 && i[0] == "update").ToList();
+            List<List<string>> updates = items.Where(i => Is(i, "update")).ToList();
             CleanupResults results = new CleanupResults();
             foreach (List<string> update in updates)
             {
@@ -133,10 +139,10 @@ namespace Microsoft.UpdateServices.Administration
                 }
             }
             if (scope.Computers)
-                results.ObsoleteComputersDeleted = items.RemoveAll(i => i.Count > 1 && i[0] == "computer"
+                results.ObsoleteComputersDeleted = items.RemoveAll(i => Is(i, "computer")
                     && DateTime.Now - DateTime.Parse(Value(i, "lastcontact"), CultureInfo.InvariantCulture) > TimeSpan.FromDays(30));
             if (scope.Files)
-                foreach (List<string> file in items.Where(i => i.Count > 1 && i[0] == "file" && i.Contains("unneeded")).ToList())
+                foreach (List<string> file in items.Where(i => Is(i, "file") && i.Contains("unneeded")).ToList())
                 {
                     results.DiskSpaceFreed += long.Parse(Value(file, "size"));
                     items.Remove(file);
