@@ -296,10 +296,11 @@ namespace WSUS_Cleanup_CL
             Console.WriteLine();
             Console.WriteLine("Stopping the wsusservice");
             // The service is stopped only if it is currently Running. In any other state the run
-            // continues, and "Ok, stopped" is printed either way.
-            if (sc.Status == ServiceControllerStatus.Running)
+            // continues, and "Ok, stopped" is printed either way. A service that is not installed
+            // here ends the run as one that would not stop.
+            try
             {
-                try
+                if (sc.Status == ServiceControllerStatus.Running)
                 {
                     sc.Stop();
                     // WaitForStatus without a timeout blocks until the service reports Stopped. If
@@ -307,19 +308,19 @@ namespace WSUS_Cleanup_CL
                     sc.WaitForStatus(ServiceControllerStatus.Stopped);
 
                 }
+            }
 
-                catch (Exception excc)
-                {
-                    Console.WriteLine(excc.Message);
-                    Console.WriteLine();
-                    if (!EventLog.SourceExists(cs))
-                        EventLog.CreateEventSource(cs, ei);
-                    EventLog.WriteEntry(cs, "Could not stop the wsusservice!", EventLogEntryType.Error, 886);
-                    sw_logFile.WriteLine("Could not stop the wsusservice!");
-                    sw_logFile.WriteLine();
-                    sw_logFile.Close();
-                    return;
-                }
+            catch (Exception excc)
+            {
+                Console.WriteLine(excc.Message);
+                Console.WriteLine();
+                if (!EventLog.SourceExists(cs))
+                    EventLog.CreateEventSource(cs, ei);
+                EventLog.WriteEntry(cs, "Could not stop the wsusservice!", EventLogEntryType.Error, 886);
+                sw_logFile.WriteLine("Could not stop the wsusservice!");
+                sw_logFile.WriteLine();
+                sw_logFile.Close();
+                return;
             }
             Console.WriteLine("Ok, stopped");
             Console.WriteLine();

@@ -92,6 +92,11 @@ run localhost f 8530 all
 has cleanup_history.txt "Could not stop the wsusservice!"
 has events.txt "InstanceID: 886" "Could not stop the wsusservice!"
 lacks localhost.wsus "KB5001 superseded declined"
+new "service that is not installed"
+rm "$dir/wsusservice.service"
+run localhost f 8530 all
+has cleanup_history.txt "Could not stop the wsusservice!"
+has events.txt "InstanceID: 886" "Could not stop the wsusservice!"
 
 new "DB maintenance through full SQL"
 cp "$root/src/DB_maint.sql" "$dir"
