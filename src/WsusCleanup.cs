@@ -390,8 +390,8 @@ namespace WSUS_Cleanup_CL
                     {
                         Console.WriteLine("Using the Windows Internal Database");
                         // Connection Timeout is in seconds, so 6000 allows about 100 minutes to
-                        // connect. The command itself keeps SqlCommand's default 30 second
-                        // timeout.
+                        // connect. The command itself has no timeout (CommandTimeout 0), as the
+                        // maintenance script often runs far longer than the default 30 seconds.
                         string connectionString =
                         ("server=np:\\\\.\\pipe\\MSSQL$MICROSOFT##SSEE\\sql\\query\\;Integrated Security=SSPI;database=SUSDB;Connection Timeout=6000"); //Windows Internal Database
 
@@ -402,6 +402,7 @@ namespace WSUS_Cleanup_CL
                             SqlConnection connection = new SqlConnection(connectionString);
                             SqlCommand sc_southwind = new SqlCommand(script);
                             sc_southwind.Connection = connection;
+                            sc_southwind.CommandTimeout = 0;
                             connection.Open();
                             sc_southwind.ExecuteNonQuery();
                             connection.Close();
@@ -433,6 +434,7 @@ namespace WSUS_Cleanup_CL
                             SqlConnection connection = new SqlConnection(connectionString1);
                             SqlCommand sc_southwind = new SqlCommand(script);
                             sc_southwind.Connection = connection;
+                            sc_southwind.CommandTimeout = 0;
                             connection.Open();
                             sc_southwind.ExecuteNonQuery();
                             connection.Close();
