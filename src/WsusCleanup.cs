@@ -371,7 +371,7 @@ namespace WSUS_Cleanup_CL
                 {
                     // The whole file is sent as one command. GO batch separators are not
                     // understood by SqlClient, so the script must be a single batch.
-                    string script = fi.OpenText().ReadToEnd();
+                    string script = File.ReadAllText(fi.FullName);
                     RegistryKey rk = Registry.LocalMachine;
                     // This key exists only on a machine with the update server installed. The
                     // lookup reads the local registry even when a remote server was named.
