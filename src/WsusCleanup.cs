@@ -81,6 +81,7 @@ namespace WSUS_Cleanup_CL
                     Console.WriteLine("Input string is not a sequence of digits.");
 
                     Console.WriteLine("Port Number to use (default is port 80): ");
+                    sw_logFile.Close();
                     return;
                 }
 
@@ -142,6 +143,7 @@ namespace WSUS_Cleanup_CL
                             Console.WriteLine("             The above command will connect to SomeServer on port 80, it will not use SSL and cleanup will only run the computers and superseded options (no other cleanup options will run).");
                             Console.WriteLine();
                             Console.WriteLine();
+                            sw_logFile.Close();
                             return;
                         }
                     }
@@ -207,6 +209,7 @@ namespace WSUS_Cleanup_CL
                     else
                     {
                         Console.WriteLine("Not a valid SSL option.  Use 't' or 'f'.");
+                        sw_logFile.Close();
                         return;
                     }
                     try
@@ -221,6 +224,7 @@ namespace WSUS_Cleanup_CL
                         Console.WriteLine("The third parameter is not a integer!");
                         Console.WriteLine();
                         Console.WriteLine(exi.Message);
+                        sw_logFile.Close();
                         return;
                     }
                 }
@@ -256,6 +260,7 @@ namespace WSUS_Cleanup_CL
                     Console.WriteLine("             The above command will connect to SomeServer on port 80, it will not use SSL and cleanup will only run the computers and superseded options (no other cleanup options will run).");
                     Console.WriteLine();
                     Console.WriteLine();
+                    sw_logFile.Close();
                     return;
                 }
             }
