@@ -22,8 +22,8 @@ namespace WSUS_Cleanup_CL
             string sr;
             string WSUS_server = null;
             bool useSSL = false;
-            // Default port used only if no other value is parsed. Both input paths overwrite it or
-            // exit first.
+            // Default port, kept when the port prompt is answered with an empty line. Otherwise both
+            // input paths overwrite it or exit first.
             int PortNumber = Convert.ToInt32(80);
             bool superseded = false;
             bool expired = false;
@@ -74,7 +74,8 @@ namespace WSUS_Cleanup_CL
                     // Convert.ToInt32 accepts only decimal digits with an optional sign here. Any
                     // other text jumps to the FormatException handler, and the program exits
                     // without connecting.
-                    PortNumber = Convert.ToInt32(Console.ReadLine());
+                    string portInput = Console.ReadLine();
+                    if (portInput != "") { PortNumber = Convert.ToInt32(portInput); }
                 }
                 catch (FormatException)
                 {
