@@ -24,7 +24,7 @@ namespace WSUS_Cleanup_CL
             bool useSSL = false;
             // Default port, kept when the port prompt is answered with an empty line. Otherwise both
             // input paths overwrite it or exit first.
-            int PortNumber = Convert.ToInt32(80);
+            int PortNumber = 80;
             bool superseded = false;
             bool expired = false;
             bool obsolete = false;
@@ -365,7 +365,7 @@ namespace WSUS_Cleanup_CL
 
             if (!EventLog.SourceExists(cs))
                 EventLog.CreateEventSource(cs, ei);
-            EventLog.WriteEntry(cs, sr.ToString(), EventLogEntryType.Information, 996);
+            EventLog.WriteEntry(cs, sr, EventLogEntryType.Information, 996);
             sw_logFile.Write("Cleanup Results:" + Environment.NewLine + Environment.NewLine + r5 + "byte(s) removed from the WSUS Content directory." + Environment.NewLine + r1 + " expired update(s) were declined in WSUS." + Environment.NewLine + r3 + " computer(s) were removed from WSUS." + Environment.NewLine + r2 + " obsolete update(s) were removed from WSUS." + Environment.NewLine + r + " superseded update(s) were declined in WSUS." + Environment.NewLine + r4 + " Unneeded revision(s) were removed from WSUS." + Environment.NewLine);
             sw_logFile.WriteLine();
             if (DB_maint)
