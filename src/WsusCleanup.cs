@@ -344,14 +344,14 @@ namespace WSUS_Cleanup_CL
             // PerformCleanup runs synchronously. The counts below are read only after it returns.
             CleanupResults cleanupResults = cm.PerformCleanup(cleanupScope);
 
-            string r = cleanupResults.SupersededUpdatesDeclined.ToString();
-            string r1 = cleanupResults.ExpiredUpdatesDeclined.ToString();
-            string r2 = cleanupResults.ObsoleteUpdatesDeleted.ToString();
-            string r3 = cleanupResults.ObsoleteComputersDeleted.ToString();
-            string r4 = cleanupResults.UpdatesCompressed.ToString();
+            string supersededDeclined = cleanupResults.SupersededUpdatesDeclined.ToString();
+            string expiredDeclined = cleanupResults.ExpiredUpdatesDeclined.ToString();
+            string obsoleteDeleted = cleanupResults.ObsoleteUpdatesDeleted.ToString();
+            string computersDeleted = cleanupResults.ObsoleteComputersDeleted.ToString();
+            string updatesCompressed = cleanupResults.UpdatesCompressed.ToString();
             // DiskSpaceFreed is a count of bytes. For example, 1048576 is written as
             // "1048576byte(s)", with no space or unit conversion.
-            string r5 = cleanupResults.DiskSpaceFreed.ToString();
+            string diskSpaceFreed = cleanupResults.DiskSpaceFreed.ToString();
 
             // Starts the service again and blocks with no timeout until it reports Running.
             sc.Start();
@@ -361,12 +361,12 @@ namespace WSUS_Cleanup_CL
 
             // The event log text uses "\n", while the history file copy below uses
             // Environment.NewLine. The two carry the same counts in the same order.
-            sr = ("Cleanup Results:\n\n" + r5 + "byte(s) removed from the WSUS Content directory.\n" + r1 + " expired update(s) were declined in WSUS.\n" + r3 + " computer(s) were removed from WSUS.\n" + r2 + " obsolete update(s) were removed from WSUS.\n" + r + " superseded update(s) were declined in WSUS.\n" + r4 + " Unneeded revision(s) were removed from WSUS.");
+            sr = ("Cleanup Results:\n\n" + diskSpaceFreed + "byte(s) removed from the WSUS Content directory.\n" + expiredDeclined + " expired update(s) were declined in WSUS.\n" + computersDeleted + " computer(s) were removed from WSUS.\n" + obsoleteDeleted + " obsolete update(s) were removed from WSUS.\n" + supersededDeclined + " superseded update(s) were declined in WSUS.\n" + updatesCompressed + " Unneeded revision(s) were removed from WSUS.");
 
             if (!EventLog.SourceExists(cs))
                 EventLog.CreateEventSource(cs, ei);
             EventLog.WriteEntry(cs, sr, EventLogEntryType.Information, 996);
-            sw_logFile.Write("Cleanup Results:" + Environment.NewLine + Environment.NewLine + r5 + "byte(s) removed from the WSUS Content directory." + Environment.NewLine + r1 + " expired update(s) were declined in WSUS." + Environment.NewLine + r3 + " computer(s) were removed from WSUS." + Environment.NewLine + r2 + " obsolete update(s) were removed from WSUS." + Environment.NewLine + r + " superseded update(s) were declined in WSUS." + Environment.NewLine + r4 + " Unneeded revision(s) were removed from WSUS." + Environment.NewLine);
+            sw_logFile.Write("Cleanup Results:" + Environment.NewLine + Environment.NewLine + diskSpaceFreed + "byte(s) removed from the WSUS Content directory." + Environment.NewLine + expiredDeclined + " expired update(s) were declined in WSUS." + Environment.NewLine + computersDeleted + " computer(s) were removed from WSUS." + Environment.NewLine + obsoleteDeleted + " obsolete update(s) were removed from WSUS." + Environment.NewLine + supersededDeclined + " superseded update(s) were declined in WSUS." + Environment.NewLine + updatesCompressed + " Unneeded revision(s) were removed from WSUS." + Environment.NewLine);
             sw_logFile.WriteLine();
             if (DB_maint)
             {
