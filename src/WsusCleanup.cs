@@ -16,10 +16,10 @@ namespace WSUS_Cleanup_CL
             IUpdateServer wsus = null;
             ServiceController sc = new ServiceController();
 
-            string cs = "WSUS Cleanup";
-            string ei = "Application";
+            string eventSource = "WSUS Cleanup";
+            string eventLogName = "Application";
             char userInput;
-            string sr;
+            string resultsMessage;
             string WSUS_server = null;
             bool useSSL = false;
             // Default port, kept when the port prompt is answered with an empty line. Otherwise both
@@ -283,11 +283,11 @@ namespace WSUS_Cleanup_CL
                 // CreateEventSource needs administrative rights, and the source is created only on
                 // the first write. Every later event goes to the Application log under the same
                 // source name.
-                if (!EventLog.SourceExists(cs))
-                    EventLog.CreateEventSource(cs, ei);
+                if (!EventLog.SourceExists(eventSource))
+                    EventLog.CreateEventSource(eventSource, eventLogName);
                 // Event ID 886 marks failures: no connection, or a service that would not stop.
                 // 996 marks the results entry.
-                EventLog.WriteEntry(cs, "Could Not Connect to the WSUS server!", EventLogEntryType.Error, 886);
+                EventLog.WriteEntry(eventSource, "Could Not Connect to the WSUS server!", EventLogEntryType.Error, 886);
                 Console.WriteLine();
                 sw_logFile.WriteLine("Could Not Connect to the WSUS server!");
                 sw_logFile.WriteLine();
@@ -320,9 +320,9 @@ namespace WSUS_Cleanup_CL
             {
                 Console.WriteLine(excc.Message);
                 Console.WriteLine();
-                if (!EventLog.SourceExists(cs))
-                    EventLog.CreateEventSource(cs, ei);
-                EventLog.WriteEntry(cs, "Could not stop the wsusservice!", EventLogEntryType.Error, 886);
+                if (!EventLog.SourceExists(eventSource))
+                    EventLog.CreateEventSource(eventSource, eventLogName);
+                EventLog.WriteEntry(eventSource, "Could not stop the wsusservice!", EventLogEntryType.Error, 886);
                 sw_logFile.WriteLine("Could not stop the wsusservice!");
                 sw_logFile.WriteLine();
                 sw_logFile.Close();
@@ -361,11 +361,11 @@ namespace WSUS_Cleanup_CL
 
             // The event log text uses "\n", while the history file copy below uses
             // Environment.NewLine. The two carry the same counts in the same order.
-            sr = ("Cleanup Results:\n\n" + diskSpaceFreed + "byte(s) removed from the WSUS Content directory.\n" + expiredDeclined + " expired update(s) were declined in WSUS.\n" + computersDeleted + " computer(s) were removed from WSUS.\n" + obsoleteDeleted + " obsolete update(s) were removed from WSUS.\n" + supersededDeclined + " superseded update(s) were declined in WSUS.\n" + updatesCompressed + " Unneeded revision(s) were removed from WSUS.");
+            resultsMessage = ("Cleanup Results:\n\n" + diskSpaceFreed + "byte(s) removed from the WSUS Content directory.\n" + expiredDeclined + " expired update(s) were declined in WSUS.\n" + computersDeleted + " computer(s) were removed from WSUS.\n" + obsoleteDeleted + " obsolete update(s) were removed from WSUS.\n" + supersededDeclined + " superseded update(s) were declined in WSUS.\n" + updatesCompressed + " Unneeded revision(s) were removed from WSUS.");
 
-            if (!EventLog.SourceExists(cs))
-                EventLog.CreateEventSource(cs, ei);
-            EventLog.WriteEntry(cs, sr, EventLogEntryType.Information, 996);
+            if (!EventLog.SourceExists(eventSource))
+                EventLog.CreateEventSource(eventSource, eventLogName);
+            EventLog.WriteEntry(eventSource, resultsMessage, EventLogEntryType.Information, 996);
             sw_logFile.Write("Cleanup Results:" + Environment.NewLine + Environment.NewLine + diskSpaceFreed + "byte(s) removed from the WSUS Content directory." + Environment.NewLine + expiredDeclined + " expired update(s) were declined in WSUS." + Environment.NewLine + computersDeleted + " computer(s) were removed from WSUS." + Environment.NewLine + obsoleteDeleted + " obsolete update(s) were removed from WSUS." + Environment.NewLine + supersededDeclined + " superseded update(s) were declined in WSUS." + Environment.NewLine + updatesCompressed + " Unneeded revision(s) were removed from WSUS." + Environment.NewLine);
             sw_logFile.WriteLine();
             if (DB_maint)
