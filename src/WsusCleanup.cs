@@ -382,8 +382,8 @@ namespace WSUS_Cleanup_CL
                     // This key exists only on a machine with the update server installed. The
                     // lookup reads the local registry even when a remote server was named.
                     rk = rk.OpenSubKey("SOFTWARE\\Microsoft\\Update Services\\Server\\Setup");
-                    Object o = rk.GetValue("SqlServerName");
-                    Console.WriteLine("SQL server name is: " + o.ToString());
+                    Object sqlServerName = rk.GetValue("SqlServerName");
+                    Console.WriteLine("SQL server name is: " + sqlServerName.ToString());
                     string machineName = Environment.MachineName;
                     // A SqlServerName equal to "<this machine>\MICROSOFT##SSEE" means the database
                     // is the Windows Internal Database. That instance is reachable only through
@@ -392,7 +392,7 @@ namespace WSUS_Cleanup_CL
                     sw_logFile.WriteLine("Running the SQL maintenance script now...");
                     sw_logFile.WriteLine();
 
-                    if (o.ToString() == WID_server)
+                    if (sqlServerName.ToString() == WID_server)
                     {
                         Console.WriteLine("Using the Windows Internal Database");
                         // Connection Timeout is in seconds, so 6000 allows about 100 minutes to
@@ -406,11 +406,11 @@ namespace WSUS_Cleanup_CL
                             Console.WriteLine("Running the database maintenance script now...");
                             Console.WriteLine();
                             SqlConnection connection = new SqlConnection(connectionString);
-                            SqlCommand sc_southwind = new SqlCommand(script);
-                            sc_southwind.Connection = connection;
-                            sc_southwind.CommandTimeout = 0;
+                            SqlCommand sc_DB_maint = new SqlCommand(script);
+                            sc_DB_maint.Connection = connection;
+                            sc_DB_maint.CommandTimeout = 0;
                             connection.Open();
-                            sc_southwind.ExecuteNonQuery();
+                            sc_DB_maint.ExecuteNonQuery();
                             connection.Close();
                         }
 
@@ -431,18 +431,18 @@ namespace WSUS_Cleanup_CL
                     {
                         // Any other SqlServerName value is used as the data source as-is, with
                         // Windows authentication against SUSDB.
-                        string connectionString1 = ("Data Source=" + o.ToString() + ";Integrated Security=SSPI;database=SUSDB;Connection Timeout=6000");
+                        string connectionString1 = ("Data Source=" + sqlServerName.ToString() + ";Integrated Security=SSPI;database=SUSDB;Connection Timeout=6000");
                         Console.WriteLine("Using full SQL");
                         try
                         {
                             Console.WriteLine("Running the database maintenance script now...");
                             Console.WriteLine();
                             SqlConnection connection = new SqlConnection(connectionString1);
-                            SqlCommand sc_southwind = new SqlCommand(script);
-                            sc_southwind.Connection = connection;
-                            sc_southwind.CommandTimeout = 0;
+                            SqlCommand sc_DB_maint = new SqlCommand(script);
+                            sc_DB_maint.Connection = connection;
+                            sc_DB_maint.CommandTimeout = 0;
                             connection.Open();
-                            sc_southwind.ExecuteNonQuery();
+                            sc_DB_maint.ExecuteNonQuery();
                             connection.Close();
                         }
 
